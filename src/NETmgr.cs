@@ -175,9 +175,9 @@ public class NETmgr
 	
 	public String GetBaseFolder()
 	{
-		// Uses the folder of the core library; the path is split at the last backslash.
+		// Uses the folder of the core library; the path is split at the last directory separator.
 		String locn = typeof(object).Assembly.Location;
-		int lieslsh = locn.LastIndexOf('\\');
+		int lieslsh = locn.LastIndexOf(Path.DirectorySeparatorChar);
 		locn = locn.Substring(0,lieslsh);
 		return locn;
 	}
