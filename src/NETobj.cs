@@ -79,9 +79,9 @@ public class NETobj
 			int matchIndex = mFunctions.findMatching( ref pArgs, name, true, inputFuncId );   
       		rval = mType.InvokeMember( name, BindingFlags.InvokeMethod, null, pInstance, pArgs );
 			
-			// Built from the type of pInstance, so a null instance, as with a static call, throws,
-			// and the exception lands in pError.
-			pOutMap = generateRefMap( pInstance, matchIndex );
+			// Built from the method on the matched line, so a static call with a null instance
+			// gets its map too.
+			pOutMap = generateRefMap( mFunctions.getMethodInfo( matchIndex ) );
 		}
 		catch( TargetInvocationException e )
 		{
@@ -223,17 +223,14 @@ public class NETobj
 		return rval;	
 	}
 
-	private short[] generateRefMap( object pObject, int pMethodIndex )
+	private short[] generateRefMap( MethodInfo pMethod )
 	{
-		// The match index is one-based, while GetMethods is zero-based; an index out of range
-		// gives a null map.
-		pMethodIndex--;
+		// A line that holds no method gives a null map.
 		short[] rval = null;
-		MethodInfo[] mis = pObject.GetType().GetMethods();
 		
-		if( pMethodIndex < mis.Length && pMethodIndex >= 0 )
+		if( pMethod != null )
 		{
-			ParameterInfo[] args = mis[pMethodIndex].GetParameters();
+			ParameterInfo[] args = pMethod.GetParameters();
 			int len = args.Length;
 			rval = new short[len];
 			for( int x = 0; x < len; x++ )
