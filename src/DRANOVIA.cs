@@ -262,6 +262,7 @@ public class NETfuncs
 	private int mConstructorCount;
 	private int mMethodCount;
 	private int[] mMetaDataID;
+	private Module[] mModules;
 	private string[] mMethodNames;
 
 	public NETfuncs(NETobj pObject)
@@ -273,8 +274,10 @@ public class NETfuncs
 		mConstructorCount = lConstructors.Length;
 		// Line numbering: constructors take lines 0 to ctorCount-1, and methods follow, so with 2
 		// constructors the first method is line 2. Metadata tokens are stored rather than the
-		// member objects, so later lookups must search GetConstructors/GetMethods again by token.
+		// member objects, so later lookups must search GetConstructors/GetMethods again by token;
+		// an inherited method may come from another module, so a method's module is kept too.
 		mMetaDataID = new int[mMethodCount + mConstructorCount + 1];
+		mModules = new Module[mMethodCount + mConstructorCount + 1];
 		mMethodNames = new String[mMethodCount + 1];
 		int i = 0;
 		foreach (MemberInfo lCtor in lConstructors)
@@ -284,6 +287,7 @@ public class NETfuncs
 			// Method names are indexed from 0 by subtracting the constructor count from the shared
 			// counter.
 			mMethodNames[i - mConstructorCount] = lMethod.Name;
+			mModules[i] = lMethod.Module;
 			mMetaDataID[i++] = lMethod.MetadataToken;
 		}
 		if (mObject.manager().isDebug() == true) {
@@ -329,7 +333,7 @@ public class NETfuncs
 			int lToken = mMetaDataID[pLine];
 			foreach (MethodInfo lMethod in lMethods)
 			{
-				if (lToken == lMethod.MetadataToken)
+				if (lToken == lMethod.MetadataToken && mModules[pLine] == lMethod.Module)
 				{
 					return lMethod;
 				}

@@ -10,6 +10,7 @@ public class NETprops
 	private NETobj		mObject;		
 	private int			mPropCount = 0;
 	private int[]		mMetaDataID = null;
+	private Module[]	mModules = null;
 	private String[]	mPropNames = null;
 
 	public NETprops(NETobj pObject)
@@ -21,12 +22,15 @@ public class NETprops
 		// One slot larger than the property count, so the arrays are never empty, even for a type
 		// without properties.
 		mMetaDataID = new int[mPropCount+1];
+		mModules = new Module[mPropCount+1];
 		mPropNames = new String[mPropCount+1];
 		int i = 0;
 		foreach (PropertyInfo prop in proparray)
 		{
-			// Stores the metadata token rather than the PropertyInfo, and the property is found
-			// again by that token on each lookup.
+			// Stores the metadata token and its module rather than the PropertyInfo, and the
+			// property is found again by both on each lookup, as an inherited property may come
+			// from another module whose tokens coincide.
+			mModules[i] = prop.Module;
 			mMetaDataID[i++] = prop.MetadataToken;
 		}
 		//-----
@@ -54,7 +58,7 @@ public class NETprops
 			int metaid = mMetaDataID[pLine];
 			foreach (PropertyInfo prop in proparray)
 			{
-				if (metaid == prop.MetadataToken)
+				if (metaid == prop.MetadataToken && mModules[pLine] == prop.Module)
 				{	return prop;
 				}
 			}

@@ -94,6 +94,12 @@ namespace DRANOVIA.Tests
 			Assert.Equal("System.Boolean TryHalf(System.Int32 a,System.Int32& h)", lHost.GetMethodText(lID, lLine));
 			Assert.Equal("%7!Value!", lHost.GetDetails(0, lID, lineOf(lHost, lID, 0, "Value")));
 			Assert.Equal("#13!Name!", lHost.GetDetails(0, lID, lineOf(lHost, lID, 0, "Name")));
+			// Derived's own tokens coincide with those it inherits from Sample, in another module.
+			string lError = null;
+			lHost.AddAssemblies(DerivedAssembly.save(), ref lError);
+			lID = lHost.GetObjectID("Derived");
+			Assert.Equal("\"1!TryHalf!i4_i4r_!\"7!a!\"263!h!", lHost.GetDetails(1, lID, lineOf(lHost, lID, 1, "TryHalf")));
+			Assert.Equal("%7!Value!", lHost.GetDetails(0, lID, lineOf(lHost, lID, 0, "Value")));
 		}
 
 		[Fact]

@@ -1,6 +1,10 @@
 namespace DRANOVIA.Tests
 {
+	using System;
+	using System.IO;
 	using System.Linq;
+	using System.Reflection;
+	using System.Reflection.Emit;
 
 	public enum Colour { Red = 1, Green = 2 }
 
@@ -66,6 +70,32 @@ namespace DRANOVIA.Tests
 		public int code(char c)
 		{
 			return c;
+		}
+	}
+
+	/// <summary>
+	/// Saves an assembly whose class Derived inherits Sample and declares a property, with its
+	/// getter, for each token number Sample's own members use, so the two modules' tokens coincide.
+	/// </summary>
+	public static class DerivedAssembly
+	{
+		public static string save()
+		{
+			string rval = Path.Combine(Path.GetTempPath(), "Derived.dll");
+			PersistedAssemblyBuilder lAssembly = new PersistedAssemblyBuilder(new AssemblyName("Derived"), typeof(object).Assembly);
+			TypeBuilder lType = lAssembly.DefineDynamicModule("Derived").DefineType("Derived", TypeAttributes.Public, typeof(Sample));
+			int lCount = typeof(Sample).GetMethods().Where(pMethod => pMethod.Module == typeof(Sample).Module).Max(pMethod => pMethod.MetadataToken & 0xFFFFFF);
+			for (int i = 1; i <= lCount; i++)
+			{
+				MethodBuilder lGetter = lType.DefineMethod("get_P" + i, MethodAttributes.Public | MethodAttributes.SpecialName, typeof(int), Type.EmptyTypes);
+				ILGenerator lCode = lGetter.GetILGenerator();
+				lCode.Emit(OpCodes.Ldc_I4, i);
+				lCode.Emit(OpCodes.Ret);
+				lType.DefineProperty("P" + i, PropertyAttributes.None, typeof(int), null).SetGetMethod(lGetter);
+			}
+			lType.CreateType();
+			lAssembly.Save(rval);
+			return rval;
 		}
 	}
 }
