@@ -284,7 +284,7 @@ public class NETmgr
 	// This is sent from objectStatus so writing to the log is always flushed to file.
 	public void flushLog()
 	{
-		if( mDebug ) mDebugLog.Flush();
+		if( mFileOpen ) mDebugLog.Flush();
 	}
 	
 	/// <summary>
