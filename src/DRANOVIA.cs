@@ -512,7 +512,7 @@ public class NETfuncs
 							mObject.manager().matchArg(
 								ref pArgs[j],
 								lParams[j].ParameterType,
-								pArgs[j].GetType(),
+								pArgs[j] == null ? null : pArgs[j].GetType(),
 								(i + lCtorCount));
 					}
 				}

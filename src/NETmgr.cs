@@ -769,7 +769,7 @@ public class NETmgr
 		if( IsNumeric( objType ) && IsNumeric( argType ) ) rval = 50 + objType;
 
 		if( mDebug ) msg( 0, "Line {5}:matchArg '{0}' ({2}) to '{1}' ({3})  Score={4}", 
-				pType.ToString(), pArgType.ToString(), objType, argType, rval, pLine ) ;
+				pType.ToString(), pArgType, objType, argType, rval, pLine ) ;
 
 		return rval;
 	}
@@ -1157,14 +1157,15 @@ public class NETmgr
 	}
 	
 	/// <summary>
-	/// Converts a host value to the parameter type pDestType, looking through by-ref. pObj must not
-	/// be null.
+	/// Converts a host value to the parameter type pDestType, looking through by-ref. A null pObj
+	/// is returned as it is.
 	/// </summary>
 	public object convArg( ref object pObj, Type pDestType )
 	{
 		int destType;	
 		int sourType;
 
+		if( pObj == null ) return pObj;
 		if( pDestType.IsByRef ) pDestType = pDestType.GetElementType();
 		destType = getTypeInt( pDestType );
 		sourType = getTypeInt( pObj.GetType() );
