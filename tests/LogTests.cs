@@ -33,8 +33,10 @@ namespace DRANOVIA.Tests
 			try
 			{
 				lHost.WriteLog("a line from the host");
+				lHost.WriteLog("a {braced} line");
 				lHost.FlushLog();
 				Assert.Contains("a line from the host", readLog());
+				Assert.Contains("a {braced} line", readLog());
 			}
 			finally
 			{

@@ -234,7 +234,7 @@ namespace DRANOVIA
 		 public void WriteLog(string pLn)
 		 {
 			 // Lines sent by the host are dropped unless the manager is in debug mode.
-			 if (mNetManager.isDebug()) mNetManager.msg(0,pLn);
+			 if (mNetManager.isDebug()) mNetManager.msg(0,"{0}",pLn);
 		 }
 
 		 public string GetMethodText(int pID, int pMethodId)
