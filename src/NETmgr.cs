@@ -326,7 +326,16 @@ public class NETmgr
 					lib = null;
 			}
 			else
+			{
 				lib = lib.getNext();
+				// An ID taken by an assembly that then failed to load has no entry; the walk moves
+				// past it while IDs after it were given out.
+				if( lib == null && (assemblyID >> 17) < mNextID - 1 )
+				{
+					pNextID = assemblyID + (1<<17);
+					lib = mFirstLib;
+				}
+			}
 		}
 	
 		String rval;

@@ -96,7 +96,7 @@ namespace DRANOVIA.Tests
 			Assert.Equal("#13!Name!", lHost.GetDetails(0, lID, lineOf(lHost, lID, 0, "Name")));
 			// Derived's own tokens coincide with those it inherits from Sample, in another module.
 			string lError = null;
-			lHost.AddAssemblies(DerivedAssembly.save(), ref lError);
+			lHost.AddAssemblies(SavedAssemblies.derived(), ref lError);
 			lID = lHost.GetObjectID("Derived");
 			Assert.Equal("\"1!TryHalf!i4_i4r_!\"7!a!\"263!h!", lHost.GetDetails(1, lID, lineOf(lHost, lID, 1, "TryHalf")));
 			Assert.Equal("%7!Value!", lHost.GetDetails(0, lID, lineOf(lHost, lID, 0, "Value")));
@@ -188,8 +188,9 @@ namespace DRANOVIA.Tests
 			string lMissing = Path.Combine(Path.GetTempPath(), "missing.dll");
 			string lError = null;
 			Assert.Equal(0, lHost.GetObjectID("LinkList"));
-			Assert.Equal(3, lHost.AddAssemblies(lLibrary + "," + lLibrary + "," + typeof(Sample).Assembly.Location + "," + lMissing, ref lError));
+			Assert.Equal(3, lHost.AddAssemblies(SavedAssemblies.orphan() + "," + lLibrary + "," + lLibrary + "," + typeof(Sample).Assembly.Location + "," + lMissing, ref lError));
 			Assert.Contains("missing.dll", lError);
+			Assert.Contains("Gone", lError);
 			Assert.NotEqual(0, lHost.GetObjectID("LinkList"));
 			List<string> lNames = walk(lHost.GetObjects);
 			Assert.Single(lNames, pName => pName == "NET.DRANOVIA.LinkList");

@@ -73,13 +73,14 @@ namespace DRANOVIA.Tests
 		}
 	}
 
-	/// <summary>
-	/// Saves an assembly whose class Derived inherits Sample and declares a property, with its
-	/// getter, for each token number Sample's own members use, so the two modules' tokens coincide.
-	/// </summary>
-	public static class DerivedAssembly
+	public static class SavedAssemblies
 	{
-		public static string save()
+		/// <summary>
+		/// Saves an assembly whose class Derived inherits Sample and declares a property, with its
+		/// getter, for each token number Sample's own members use, so the two modules' tokens
+		/// coincide.
+		/// </summary>
+		public static string derived()
 		{
 			string rval = Path.Combine(Path.GetTempPath(), "Derived.dll");
 			PersistedAssemblyBuilder lAssembly = new PersistedAssemblyBuilder(new AssemblyName("Derived"), typeof(object).Assembly);
@@ -94,6 +95,20 @@ namespace DRANOVIA.Tests
 				lType.DefineProperty("P" + i, PropertyAttributes.None, typeof(int), null).SetGetMethod(lGetter);
 			}
 			lType.CreateType();
+			lAssembly.Save(rval);
+			return rval;
+		}
+
+		/// <summary>
+		/// Saves an assembly whose class Orphan inherits a class of an assembly that is never saved,
+		/// so its types cannot be loaded.
+		/// </summary>
+		public static string orphan()
+		{
+			string rval = Path.Combine(Path.GetTempPath(), "Orphan.dll");
+			Type lGone = new PersistedAssemblyBuilder(new AssemblyName("Gone"), typeof(object).Assembly).DefineDynamicModule("Gone").DefineType("Gone", TypeAttributes.Public).CreateType();
+			PersistedAssemblyBuilder lAssembly = new PersistedAssemblyBuilder(new AssemblyName("Orphan"), typeof(object).Assembly);
+			lAssembly.DefineDynamicModule("Orphan").DefineType("Orphan", TypeAttributes.Public, lGone).CreateType();
 			lAssembly.Save(rval);
 			return rval;
 		}
