@@ -737,9 +737,9 @@ public class NETmgr
 	}
 	
 	/// <summary>
-	/// Scores how well a value of type pType fits parameter pArgType; higher is better and 0 means
-	/// no fit. Exact match 200, same base type 100, two reals 75, two numerics 50 plus the source
-	/// code.
+	/// Scores how well a value of type pArgType fits a parameter of type pType; higher is better and
+	/// 0 means no fit. Exact match 200, same base type 100, two reals 75, two numerics 50 plus the
+	/// parameter's code.
 	/// </summary>
 	public int matchArg( ref object pObj, Type pType, Type pArgType, int pLine )
 	{
