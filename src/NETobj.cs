@@ -200,12 +200,11 @@ public class NETobj
 		pError = null;
 		object rval = null;
 		
-		// The match result is discarded; the call is made for the conversion of pArgs it performs
-		// before the constructor is chosen.
-		mFunctions.findMatching( ref pArgs, "", true, -1 );
-
 		try
 		{
+			// The match result is discarded; the call is made for the conversion of pArgs it
+			// performs before the constructor is chosen, and a value that won't convert is an error.
+			mFunctions.findMatching( ref pArgs, "", true, -1 );
 			if( pArgs == null )
 				rval = Activator.CreateInstance( getType() );
 			else

@@ -113,6 +113,9 @@ namespace DRANOVIA.Tests
 			Assert.Null(lError);
 			Assert.Equal(12, ((Sample)lInstance).Value);
 			Assert.Equal("x", ((Sample)lInstance).Name);
+			lHost.CreateObject(lID, new object[] { "twelve", "x" }, ref lError, ref lInstance);
+			Assert.NotNull(lError);
+			Assert.Null(lInstance);
 			lHost.CreateObjectNoArgs(lID, ref lError, ref lInstance);
 			Assert.Null(lError);
 			Assert.Equal("none", ((Sample)lInstance).Name);
