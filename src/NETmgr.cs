@@ -177,8 +177,8 @@ public class NETmgr
 	{
 		// Uses the folder of the core library; the path is split at the last directory separator.
 		String locn = typeof(object).Assembly.Location;
-		int lieslsh = locn.LastIndexOf(Path.DirectorySeparatorChar);
-		locn = locn.Substring(0,lieslsh);
+		int lastSeparator = locn.LastIndexOf(Path.DirectorySeparatorChar);
+		locn = locn.Substring(0,lastSeparator);
 		return locn;
 	}
 	
@@ -1172,18 +1172,18 @@ public class NETmgr
 	public object convArg( ref object pObj, Type pDestType )
 	{
 		int destType;	
-		int sourType;
+		int sourceType;
 
 		if( pObj == null ) return pObj;
 		if( pDestType.IsByRef ) pDestType = pDestType.GetElementType();
 		destType = getTypeInt( pDestType );
-		sourType = getTypeInt( pObj.GetType() );
+		sourceType = getTypeInt( pObj.GetType() );
 
 		// Convert for Enums
-		if( pDestType.IsEnum && IsNumeric( sourType ) ) return convEnum( ref pObj, pDestType );
+		if( pDestType.IsEnum && IsNumeric( sourceType ) ) return convEnum( ref pObj, pDestType );
 		
 		// Convert to single character
-		if( destType == sType_Char && (sourType & sType_NoModifiers) == sType_Char )
+		if( destType == sType_Char && (sourceType & sType_NoModifiers) == sType_Char )
 		{
 			Type argType = getRawType( pDestType );
 			if( argType == typeof( System.Char ) )
@@ -1197,12 +1197,12 @@ public class NETmgr
 			}
 		}
 
-		if( destType == sourType ) return pObj;
+		if( destType == sourceType ) return pObj;
 
 		// Convert to string (array of chars).
 		if( destType == (sType_Char + sType_IsArray )) return pObj.ToString().ToCharArray();
 		
-		if( (sourType & sType_IsArray) != 0 )
+		if( (sourceType & sType_IsArray) != 0 )
 		{
 			int s = getArraySize( ref pObj );
 	
