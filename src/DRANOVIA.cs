@@ -106,12 +106,12 @@ public class NETasm
 	{
 		string lAsm = mAssemblyInternalName;
 		/* remove .dll */
-		string lASM = lAsm.ToUpper();
-		int lPos = lASM.LastIndexOf(".DLL");
+		string lUpper = lAsm.ToUpper();
+		int lPos = lUpper.LastIndexOf(".DLL");
 		if (lPos > 0)
 			lAsm = lAsm.Substring(0, lPos);
-		lASM = lAsm.ToUpper();
-		lPos = lASM.LastIndexOf(".EXE");
+		lUpper = lAsm.ToUpper();
+		lPos = lUpper.LastIndexOf(".EXE");
 		if (lPos > 0)
 			lAsm = lAsm.Substring(0, lPos);
 		/* just want the last bit */

@@ -627,10 +627,10 @@ public class NETmgr
 	/// <summary>
 	/// Object types are given by their full name; all others by their numeric code as text.
 	/// </summary>
-	public String getType( Type returnType )
+	public String getType( Type pType )
 	{
-		int rt = getTypeInt( returnType );
-		if( rt == NETmgr.sType_Object ) return returnType.FullName;
+		int rt = getTypeInt( pType );
+		if( rt == NETmgr.sType_Object ) return pType.FullName;
 		return rt.ToString();
 	}
 	
@@ -638,13 +638,13 @@ public class NETmgr
 	/// Short type code used to tell overloads apart, e.g. int[] gives "i4a" and ref double gives
 	/// "f8r".
 	/// </summary>
-	public String getMangledType( Type returnType )
+	public String getMangledType( Type pType )
 	{
 		String method = "";
-		int tInt = getTypeInt( returnType );
+		int tInt = getTypeInt( pType );
 		
-		if( returnType != null && returnType.IsEnum ) 
-			method = returnType.Name;
+		if( pType != null && pType.IsEnum ) 
+			method = pType.Name;
 		else
 			switch( tInt & NETmgr.sType_NoModifiers )
 			{
@@ -705,8 +705,8 @@ public class NETmgr
 				break;
 				
 				case sType_Object: 
-						method = returnType.Name;
-						if( returnType == typeof( System.Object ) || returnType == typeof( System.Object[] ) ) method = "o";
+						method = pType.Name;
+						if( pType == typeof( System.Object ) || pType == typeof( System.Object[] ) ) method = "o";
 				break;
 			}					
 
@@ -745,40 +745,40 @@ public class NETmgr
 	{
 		int rval = 0;
 	
-		int objType = getTypeInt( pType );
+		int paramType = getTypeInt( pType );
 		if( pType.IsByRef ) pType = pType.GetElementType();
 		int argType = getTypeInt( pArgType );
 		
 		// Both sides are string-like (Char base). A plain char or string scores 160, or 161 when
 		// the parameter is a real char, which breaks ties in favour of char overloads.
-		if( (objType & sType_NoModifiers) == (argType & sType_NoModifiers ) && (objType & sType_NoModifiers) == sType_Char )
+		if( (paramType & sType_NoModifiers) == (argType & sType_NoModifiers ) && (paramType & sType_NoModifiers) == sType_Char )
 		{
 			// A string must match bonus
 			rval = 100;	
 			
-			if( (objType & sType_NoModifiers) == sType_Char )
+			if( (paramType & sType_NoModifiers) == sType_Char )
 			{
-				bool argIsChar = pType == typeof( System.Char );
+				bool paramIsChar = pType == typeof( System.Char );
 				char[] dstr = pObj.ToString().ToCharArray();
 	
-				if( dstr.Length == 1 && objType == sType_Char ) // char/char if c# char send it on!
-					rval = rval + 60 + (argIsChar ? 1 : 0 );	// can't send char to char[].
+				if( dstr.Length == 1 && paramType == sType_Char ) // char/char if c# char send it on!
+					rval = rval + 60 + (paramIsChar ? 1 : 0 );	// can't send char to char[].
 				else
-				if( dstr.Length != 1 && !(objType == sType_Char) ) // array of char/array of char??? no worries.
+				if( dstr.Length != 1 && !(paramType == sType_Char) ) // array of char/array of char??? no worries.
 					rval = rval + 60 ; // Should be a winner.				
 			}
 		}
 		else	
-		if( objType == argType ) rval = 200;
+		if( paramType == argType ) rval = 200;
 		else
-		if( (objType & sType_NoModifiers) == (argType & sType_NoModifiers )) rval = 100;
+		if( (paramType & sType_NoModifiers) == (argType & sType_NoModifiers )) rval = 100;
 		else
-		if( IsReal( objType ) && IsReal( argType ) ) rval = 75;
+		if( IsReal( paramType ) && IsReal( argType ) ) rval = 75;
 		else
-		if( IsNumeric( objType ) && IsNumeric( argType ) ) rval = 50 + objType;
+		if( IsNumeric( paramType ) && IsNumeric( argType ) ) rval = 50 + paramType;
 
 		if( mDebug ) msg( 0, "Line {5}:matchArg '{0}' ({2}) to '{1}' ({3})  Score={4}", 
-				pType.ToString(), pArgType, objType, argType, rval, pLine ) ;
+				pType.ToString(), pArgType, paramType, argType, rval, pLine ) ;
 
 		return rval;
 	}

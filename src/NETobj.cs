@@ -50,15 +50,15 @@ public class NETobj
 		
 		// Looks up the best overload for the arguments; the returned index is also what
 		// getFunctionName uses to build the mangled name.
-		int pFuncIndex = mFunctions.findMatching( ref pArgs, name, false, -1 );   
-		if( pFuncIndex >= 0 )
+		int funcIndex = mFunctions.findMatching( ref pArgs, name, false, -1 );   
+		if( funcIndex >= 0 )
 		{
-			pMethodName = getFunctionName( pFuncIndex, true ); 
+			pMethodName = getFunctionName( funcIndex, true ); 
 		}
 		else
 			if( manager().isDebug() ) manager().msg(0, "findMatching:Failed to find a matching method for {0}/{1}", name, pFuncId );
 		
-		return pFuncIndex;
+		return funcIndex;
 	}
 
 	public object callMethod( ref object pInstance, int pFuncId, int pFlags, object[] pArgs, ref string pError, out short[] pOutMap )

@@ -191,10 +191,10 @@ namespace DRANOVIA
 
 		 public int GetObjectID(string pObj)
 		 {
-			NETobj newobj = mNetManager.find(pObj);
-			if (newobj != null)
+			NETobj obj = mNetManager.find(pObj);
+			if (obj != null)
 			{
-				return newobj.getID();
+				return obj.getID();
 			}
 			// Zero means the name was not found, so zero must never be handed out as a real class
 			// id.
@@ -203,9 +203,9 @@ namespace DRANOVIA
 
 		 public string GetObjectName(int pObj)
 		 {
-			 NETobj newobj = mNetManager.find(pObj);
-			 if (newobj != null) 
-				 return newobj.getType().ToString();
+			 NETobj obj = mNetManager.find(pObj);
+			 if (obj != null) 
+				 return obj.getType().ToString();
 			 return null;
 		 }
 
