@@ -357,7 +357,7 @@ public class NETfuncs
 			if (pIncMangled == true)
 				lName = "createobject";
 		}
-		else if (lMethod != (MethodInfo)null)
+		else if (lMethod != null)
 		{
 			lName = lMethod.Name;
 			lParams = lMethod.GetParameters();
@@ -397,7 +397,7 @@ public class NETfuncs
 			lName = "createobject";
 			lParams = lCtor.GetParameters();
 		}
-		else if (lMethod != (MethodInfo)null)
+		else if (lMethod != null)
 		{
 			lName = lMethod.ReturnType.FullName + " " + lMethod.Name;
 			lParams = lMethod.GetParameters();
@@ -430,7 +430,7 @@ public class NETfuncs
 			lResult = lResult + mObject.manager().getInfoString(lCount) + "!createobject!";
 			lParams = lCtor.GetParameters();
 		}
-		else if (lMethod != (MethodInfo)null)
+		else if (lMethod != null)
 		{
 			lResult = lResult + mObject.manager().getInfoString(lCount) + mObject.manager().getType(lMethod.ReturnType) + "!" + mMethodNames[pLine - mConstructorCount] + "!";
 			lParams = lMethod.GetParameters();

@@ -307,7 +307,7 @@ public class NETmgr
 		{
 			asmFound = (NETasm)(lib.getObject()) ;
 			// Keeps bits 17 to 38 of the ID, which is the assembly part; e.g. 131075 gives 131072.
-			int assemblyID = (int)(pNextID & ((1<<22)-1)<<17);
+			int assemblyID = pNextID & ((1<<22)-1)<<17;
 			if( asmFound.getID() == assemblyID )
 			{
 				// Found our assembly, now check the rest.
@@ -379,7 +379,7 @@ public class NETmgr
 		while( lib != null )
 		{
 			asm = (NETasm)(lib.getObject()) ;
-			int assemblyID = (int)(pID & ((1<<22)-1)<<17);
+			int assemblyID = pID & ((1<<22)-1)<<17;
 
 			if( asm.getID() == assemblyID )
 			{
@@ -593,28 +593,28 @@ public class NETmgr
 
 	public int getTypeInt( Type pType )
 	{
-		if( pType == null ) return (int) NETmgr.sType_VOID;
+		if( pType == null ) return NETmgr.sType_VOID;
 		int rval;
 		Type rawType = getRawType( pType );
-		if( rawType == typeof( System.Boolean ) ) rval = (int) NETmgr.sType_Boolean; 
-		else if( rawType == typeof( System.Byte ) ) rval = (int) NETmgr.sType_Byte; 
-		else if( rawType == typeof( System.SByte ) ) rval = (int) NETmgr.sType_SByte; 
-		else if( rawType == typeof( Decimal ) ) rval = (int) NETmgr.sType_Decimal; 
-		else if( rawType == typeof( System.Double ) ) rval = (int) NETmgr.sType_Double; 
-		else if( rawType == typeof( System.Single ) ) rval = (int) NETmgr.sType_Single; 
-		else if( rawType == typeof( System.Int32 ) ) rval = (int) NETmgr.sType_Int32; 
-		else if( rawType == typeof( System.UInt32 ) ) rval = (int) NETmgr.sType_UInt32; 
-		else if( rawType == typeof( System.Int64 ) ) rval = (int) NETmgr.sType_Int64; 
-		else if( rawType == typeof( System.UInt64 ) ) rval = (int) NETmgr.sType_UInt64; 
-		else if( rawType == typeof( System.Int16 ) ) rval = (int) NETmgr.sType_Int16; 
-		else if( rawType == typeof( System.UInt16 ) ) rval = (int) NETmgr.sType_UInt16;
-		else if( rawType == typeof( System.Char ) ) rval = (int) NETmgr.sType_Char; 
-		else if( rawType == typeof( void ) ) rval = (int) NETmgr.sType_VOID; 
-		else if( rawType == typeof( System.String ) ) rval = (int) NETmgr.sType_Char; 
-		else if( rawType.IsEnum ) rval = (int) NETmgr.sType_Int32; 
+		if( rawType == typeof( System.Boolean ) ) rval = NETmgr.sType_Boolean; 
+		else if( rawType == typeof( System.Byte ) ) rval = NETmgr.sType_Byte; 
+		else if( rawType == typeof( System.SByte ) ) rval = NETmgr.sType_SByte; 
+		else if( rawType == typeof( Decimal ) ) rval = NETmgr.sType_Decimal; 
+		else if( rawType == typeof( System.Double ) ) rval = NETmgr.sType_Double; 
+		else if( rawType == typeof( System.Single ) ) rval = NETmgr.sType_Single; 
+		else if( rawType == typeof( System.Int32 ) ) rval = NETmgr.sType_Int32; 
+		else if( rawType == typeof( System.UInt32 ) ) rval = NETmgr.sType_UInt32; 
+		else if( rawType == typeof( System.Int64 ) ) rval = NETmgr.sType_Int64; 
+		else if( rawType == typeof( System.UInt64 ) ) rval = NETmgr.sType_UInt64; 
+		else if( rawType == typeof( System.Int16 ) ) rval = NETmgr.sType_Int16; 
+		else if( rawType == typeof( System.UInt16 ) ) rval = NETmgr.sType_UInt16;
+		else if( rawType == typeof( System.Char ) ) rval = NETmgr.sType_Char; 
+		else if( rawType == typeof( void ) ) rval = NETmgr.sType_VOID; 
+		else if( rawType == typeof( System.String ) ) rval = NETmgr.sType_Char; 
+		else if( rawType.IsEnum ) rval = NETmgr.sType_Int32; 
 		else // Its an object.
 		{
-			rval = (int) NETmgr.sType_Object; 
+			rval = NETmgr.sType_Object; 
 		}
 	
 		if( pType.IsArray ) rval = rval + NETmgr.sType_IsArray; 
