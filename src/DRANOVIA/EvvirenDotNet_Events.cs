@@ -1,9 +1,6 @@
 namespace DRANOVIA
 {
 	using System;
-	using System.Reflection;
-	using S = System;
-	using SR = System.Reflection;
 	using System.Runtime.InteropServices;
 
 	/// <summary>
