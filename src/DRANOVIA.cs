@@ -79,20 +79,14 @@ public class NETasm
 		mManager = pManager;
 		mAssembly = pAsmName;
 		mVersion = pVersion;
-		mAssemblyInternalName = mAssembly;
 		// Tries the load once so that a bad name or path fails the constructor before an ID is
 		// taken from the manager.
-		try
-		{
-			// Load type 1 treats the name as a file path; any other value treats it as an assembly
-			// name.
-			if (mLoadType == 1)
-				System.Reflection.Assembly.LoadFrom(mAssembly);
-			else
-				System.Reflection.Assembly.Load(mAssembly);
-		}
-		catch (System.Exception e)
-		{ throw e; }
+		// Load type 1 treats the name as a file path; any other value treats it as an assembly
+		// name.
+		if (mLoadType == 1)
+			System.Reflection.Assembly.LoadFrom(mAssembly);
+		else
+			System.Reflection.Assembly.Load(mAssembly);
 		mID = mManager.getNextID();
 		mAssemblyInternalName = pInternalName;
 	}
