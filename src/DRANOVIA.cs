@@ -24,7 +24,7 @@ public class LinkList
 	/// <summary>
 	/// Prepends: the new link becomes the head, and pPrevLnk follows it.
 	/// </summary>
-	public static LinkList @add(LinkList pPrevLnk, object pObj)
+	public static LinkList add(LinkList pPrevLnk, object pObj)
 	{
 		LinkList lNewLink = new LinkList();
 		lNewLink.mObject = pObj;
@@ -342,7 +342,6 @@ public class NETfuncs
 		MethodInfo lMethod = getMethodInfo(pLine);
 		String lName = "";
 		ParameterInfo[] lParams=null;
-		int lPline = pLine;
 		if (pLine < mConstructorCount)
 		{
 			lName = "";
@@ -360,7 +359,7 @@ public class NETfuncs
 		else
 		{
 			if (mObject.manager().isDebug() == true)
-				mObject.manager().msg(0, "NETfuncs.getName {0}: Bad line", new object[] { lPline });
+				mObject.manager().msg(0, "NETfuncs.getName {0}: Bad line", new object[] { pLine });
 		}
 		if (pIncMangled == true)
 		{

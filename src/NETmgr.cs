@@ -102,10 +102,7 @@ public class NETmgr
 	/// </summary>
 	public int getID(int pASMID, int pID)
 	{
-		int id;
-		id = pASMID;
-		id = id + pID;
-		return id;	
+		return pASMID + pID;
 	}
 	
 	/// <summary>
@@ -427,7 +424,7 @@ public class NETmgr
 	{
 		logBreak( "createObject", pID );
 		pError = null;
-		rval = null;;
+		rval = null;
 		
 		NETobj	obj = find( pID );
 		if( obj != null )
